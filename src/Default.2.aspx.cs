@@ -224,6 +224,17 @@ public partial class _Default : System.Web.UI.Page
     }
 
     /// <summary>
+    /// A row picked in GridView1, GridView2 or GridView3 is shown as selected and gives its document number,
+    /// as the grid showed it, to the download handlers below.
+    /// </summary>
+    protected void Pick(object sender, CommandEventArgs e)
+    {
+        GridViewRow row = (GridViewRow)((Control)sender).NamingContainer;
+        ((GridView)row.NamingContainer).SelectedIndex = row.RowIndex;
+        Session["nfnf"] = e.CommandArgument;
+    }
+
+    /// <summary>
     /// Sends the scan for the incoming record whose key is in Session["nfnf"]. The "fstream" flag
     /// in nast picks the storage: file-stream rows in phvx, looked up by file name, or the foto0
     /// column of fotvx. If several nast rows exist, the last one read decides.

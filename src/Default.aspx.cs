@@ -11,6 +11,9 @@ using System.Web.Profile;
 
 public partial class _Default : System.Web.UI.Page
 {
+    // The organisation chosen last, kept also in Session["orgaa"].
+    protected string jurrooo;
+
     protected void DropDownList2_SelectedIndexChanged(object sender, EventArgs e)
     {
         // These session values are reset on every change of organisation, before any lookup runs.

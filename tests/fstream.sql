@@ -1,0 +1,1 @@
+UPDATE nast SET fstream = 1;
