@@ -192,7 +192,7 @@ static class Program
             var results = Execute(sql, parameters, out int affected);
             return Encode(results, affected, rpc);
         }
-        catch (Exception e) when (e is SqliteException || e is NotSupportedException || e is FormatException || e is InvalidCastException || e is OverflowException)
+        catch (Exception e)
         {
             return Error(e.Message);
         }
