@@ -110,10 +110,12 @@ public class Browser
         return rows.Skip(1).Select(r => rows[0].SkipLast(1).Append("html").Zip(r).ToDictionary(p => p.First, p => p.Second)).ToList();
     }
 
-    public string[] Docs(string grid) => Rows(grid).Select(r => r.GetValueOrDefault("nom") ?? r["nomis"]).ToArray();
+    static string Doc(Dictionary<string, string> row) => row.GetValueOrDefault("nom") ?? row["nomis"];
+
+    public string[] Docs(string grid) => Rows(grid).Select(Doc).ToArray();
 
     public Browser Pick(string grid, string doc) =>
-        Post(Regex.Match(Rows(grid).First(r => (r.GetValueOrDefault("nom") ?? r["nomis"]) == doc)["html"], grid + @"\$\w+\$Pick").Value);
+        Post(Regex.Match(Rows(grid).First(r => Doc(r) == doc)["html"], grid + @"\$\w+\$Pick").Value);
 
     public Browser Download(string grid) =>
         Post("", (Regex.Match(Page, "name=\"(" + grid + @"\$\w+\$Download)""").Groups[1].Value, "Скачать скан"));

@@ -7,7 +7,7 @@ public class JobTests
 {
     public JobTests(Fotos app) { }
 
-    public static Browser Kind(string user, string kind) =>
+    static Browser Kind(string user, string kind) =>
         new Browser().SignIn(user).Choose("DropDownList2", "Ромашка").Choose("DropDownList1", kind);
 
     static Browser Incoming(string user) => Kind(user, "Входящие");
@@ -67,8 +67,7 @@ public class JobTests
     [InlineData("Внутренние", "GridView3", "Исполненные", new[] { "22" })]
     public void FilterByStatusOnEachTablesOwnColumns(string kind, string grid, string status, string[] docs)
     {
-        var page = Kind("all", kind)
-            .Choose("DropDownList3", status);
+        var page = Kind("all", kind).Choose("DropDownList3", status);
         Assert.Equal(docs, page.Docs(grid));
     }
 
@@ -78,8 +77,7 @@ public class JobTests
     [InlineData("Внутренние", "GridView3", new[] { "23", "22", "21" })]
     public void AllAfterAFilterListsEveryStatus(string kind, string grid, string[] docs)
     {
-        var page = Kind("all", kind)
-            .Choose("DropDownList3", "Исполненные").Choose("DropDownList3", "Все");
+        var page = Kind("all", kind).Choose("DropDownList3", "Исполненные").Choose("DropDownList3", "Все");
         Assert.Equal(docs, page.Docs(grid));
     }
 
