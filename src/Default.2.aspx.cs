@@ -309,7 +309,7 @@ public partial class _Default : System.Web.UI.Page
                             // whatever was buffered, and only the bytes written below are sent.
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fn);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
@@ -349,7 +349,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fn);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
@@ -431,7 +431,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fn);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
@@ -466,7 +466,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fn);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
@@ -550,7 +550,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fn);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
@@ -585,7 +585,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
-                            Response.AddHeader("content-disposition", "attachment;filename=" + fn);
+                            Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
                             Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
