@@ -237,11 +237,13 @@ public partial class _Default : System.Web.UI.Page
     /// <summary>
     /// Sends the scan for the incoming record whose key is in Session["nfnf"]. The "fstream" flag
     /// in nast picks the storage: file-stream rows in phvx, looked up by file name, or the foto0
-    /// column of fotvx. If several nast rows exist, the last one read decides.
+    /// column of fotvx. If several nast rows exist, the last one read decides. Before any row is
+    /// picked, nothing is sent and the page is shown again.
     /// </summary>
     protected void SaveFileFSFile(object sender, System.EventArgs e)
     {
         Session["nunu"] = 1;
+        if (Session["nfnf"] == null) return;
         bool fs = false;
         using (SqlConnection connection = new SqlConnection(
                      GetConnectionStringByName("DefaultConnection")))
@@ -374,6 +376,7 @@ public partial class _Default : System.Web.UI.Page
     protected void SaveFileFS1File(object sender, System.EventArgs e)
     {
         Session["nunu"] = 1;
+        if (Session["nfnf"] == null) return;
         bool fs = false;
         using (SqlConnection connection = new SqlConnection(
                      GetConnectionStringByName("DefaultConnection")))
@@ -493,6 +496,7 @@ public partial class _Default : System.Web.UI.Page
     protected void SaveFileFS2File(object sender, System.EventArgs e)
     {
         Session["nunu"] = 1;
+        if (Session["nfnf"] == null) return;
         bool fs = false;
         using (SqlConnection connection = new SqlConnection(
                      GetConnectionStringByName("DefaultConnection")))

@@ -92,10 +92,13 @@ public class JobTests
         Assert.Equal(bytes, System.Text.Encoding.ASCII.GetString(page.Body));
     }
 
-    [Fact]
-    public void ANullScanSendsNoFile()
+    [Theory]
+    [InlineData("2")] // its foto0 is NULL
+    [InlineData(null)] // no row picked yet
+    public void NoFileIsSentForANullScanOrBeforeAnyPick(string doc)
     {
-        var page = Incoming("all").Pick("GridView1", "2").Download("GridView1");
+        var page = doc == null ? Incoming("all") : Incoming("all").Pick("GridView1", doc);
+        page.Download("GridView1");
         Assert.False(page.Response.Content.Headers.Contains("Content-Disposition"));
         Assert.Equal(new[] { "3", "2", "1" }, page.Docs("GridView1"));
     }
