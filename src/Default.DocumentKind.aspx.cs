@@ -56,24 +56,24 @@ public partial class _Default : System.Web.UI.Page
 
         decimal aaa = 1;
         string aad;
-        string aab = "не задан";
-        bool vivp = true;
+        string departmentKey = "не задан";
+        bool narrowed = true;
         // baas gets a default before the lookup so it always holds a decimal, even if rekv returns
         // nothing.
         Session["baas"] = aaa;
-        SqlConnection sp10 = new SqlConnection(GetConnectionStringByName("DefaultConnection"));
+        SqlConnection connection = new SqlConnection(GetConnectionStringByName("DefaultConnection"));
 
         try
         {
             string sp0 = "SELECT parent, viv FROM login9 where text = @text;";
-            SqlCommand sp1a = new SqlCommand(sp0, sp10);
-            sp1a.Parameters.AddWithValue("@text", Convert.ToString(Session["usverr"]));
+            SqlCommand command = new SqlCommand(sp0, connection);
+            command.Parameters.AddWithValue("@text", Convert.ToString(Session["usverr"]));
 
             // One connection serves all three lookups. Each reader must be closed before the next
             // ExecuteReader on the same connection, or the next command fails because a reader is
             // still open.
-            sp10.Open();
-            SqlDataReader reader = sp1a.ExecuteReader();
+            connection.Open();
+            SqlDataReader reader = command.ExecuteReader();
 
             if (reader.HasRows)
             {
@@ -83,8 +83,8 @@ public partial class _Default : System.Web.UI.Page
                     // the result.
                     Console.WriteLine(reader.GetString(0) + "\t" + reader.GetBoolean(1).ToString());
                     Session["aab"] = reader.GetString(0);
-                    aab = reader.GetString(0);
-                    vivp = reader.GetBoolean(1);
+                    departmentKey = reader.GetString(0);
+                    narrowed = reader.GetBoolean(1);
                     Session["vivas"] = reader.GetBoolean(1);
                 }
             }
@@ -95,12 +95,12 @@ public partial class _Default : System.Web.UI.Page
 
             reader.Close();
 
-            // If the first query found no row, aab is still "не задан" and is used as the key
-            // here. With several matching rows, only the last row read is kept, in both the
+            // If the first query found no row, departmentKey is still "не задан" and is used as the
+            // key here. With several matching rows, only the last row read is kept, in both the
             // variable and the session.
-            sp1a = new SqlCommand("SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;", sp10);
-            sp1a.Parameters.AddWithValue("@key", aab);
-            reader = sp1a.ExecuteReader();
+            command = new SqlCommand("SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;", connection);
+            command.Parameters.AddWithValue("@key", departmentKey);
+            reader = command.ExecuteReader();
 
             if (reader.HasRows)
             {
@@ -117,11 +117,11 @@ public partial class _Default : System.Web.UI.Page
             }
 
             reader.Close();
-            sp1a = new SqlCommand("SELECT nn FROM rekv where naim=@naim;", sp10);
+            command = new SqlCommand("SELECT nn FROM rekv where naim=@naim;", connection);
             // A null selection is sent as an empty string, so the query runs and simply finds no
             // row.
-            sp1a.Parameters.AddWithValue("@naim", DropDownList2.SelectedValue ?? "");
-            reader = sp1a.ExecuteReader();
+            command.Parameters.AddWithValue("@naim", DropDownList2.SelectedValue ?? "");
+            reader = command.ExecuteReader();
 
             if (reader.HasRows)
             {
@@ -139,17 +139,17 @@ public partial class _Default : System.Web.UI.Page
             }
 
             reader.Close();
-            sp10.Close();
+            connection.Close();
 
             // These four blocks are independent ifs matched on exact display text. A DropDownList3
             // value that matches none leaves each SqlDataSource with whatever SelectCommand it
             // already had.
             if (DropDownList3.SelectedValue == "Все")
             {
-                // vivp starts true and stays true when login9 has no row for the user, so an
+                // narrowed starts true and stays true when login9 has no row for the user, so an
                 // unknown user falls into the branches that filter by assignment (@uusa/@adda)
                 // rather than seeing the whole organisation.
-                if (vivp == false)
+                if (narrowed == false)
                 {
                     // Style 104 formats dates as dd.mm.yyyy. nmm is an int only for values made of
                     // digits, signs and spaces. Anything else becomes '', which SQL Server
@@ -172,7 +172,7 @@ public partial class _Default : System.Web.UI.Page
 
             if (DropDownList3.SelectedValue == "Не исполненные")
             {
-                if (vivp == false)
+                if (narrowed == false)
                 {
                     // Incoming documents ([vx]) mark completion with dsnk0 and are ordered by nom.
                     // Outgoing and internal ([is], [vnu]) use datisp0 and nomis. "Not done" means
@@ -192,7 +192,7 @@ public partial class _Default : System.Web.UI.Page
 
             if (DropDownList3.SelectedValue == "На контроле")
             {
-                if (vivp == false)
+                if (narrowed == false)
                 {
                     // The control flag is ktr for [vx] but kon for [is] and [vnu]. Keep the names
                     // per table when editing.
@@ -210,7 +210,7 @@ public partial class _Default : System.Web.UI.Page
 
             if (DropDownList3.SelectedValue == "Исполненные")
             {
-                if (vivp == false)
+                if (narrowed == false)
                 {
                     // <>'' is the exact complement of the "not executed" filter for non-NULL
                     // values, so together the two cover every row with a non-NULL date column.
@@ -230,9 +230,9 @@ public partial class _Default : System.Web.UI.Page
         {
             // Dispose runs even when a query throws. In that case the exception still propagates,
             // so the DataBind calls below and the session updates after them are skipped.
-            if (sp10 != null)
+            if (connection != null)
             {
-                ((IDisposable)sp10).Dispose();
+                ((IDisposable)connection).Dispose();
             }
         }
 

@@ -12,7 +12,7 @@ using System.Web.Profile;
 public partial class _Default : System.Web.UI.Page
 {
     // The organisation chosen last, kept also in Session["orgaa"].
-    protected string jurrooo;
+    protected string chosenOrganisation;
 
     protected void DropDownList2_SelectedIndexChanged(object sender, EventArgs e)
     {
@@ -25,10 +25,10 @@ public partial class _Default : System.Web.UI.Page
 
         string qqq;
         Decimal qrr;
-        string frss = "не задан";
-        // frss keeps this text when the first query returns no row, and it is then sent as @key to
-        // the parent lookup.
-        bool bbar = true;
+        string departmentKey = "не задан";
+        // departmentKey keeps this text when the first query returns no row, and it is then sent
+        // as @key to the parent lookup.
+        bool narrowed = true;
         // Session["baas"] stays 1 unless the rekv lookup below finds the chosen organisation name.
         qrr = 1;
         Session["baas"] = qrr;
@@ -52,8 +52,8 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine("{0}\t{1}", reader.GetString(0), reader.GetBoolean(1));
                     Session["aab"] = reader.GetString(0);
-                    frss = reader.GetString(0);
-                    bbar = reader.GetBoolean(1);
+                    departmentKey = reader.GetString(0);
+                    narrowed = reader.GetBoolean(1);
                     Session["vivas"] = reader.GetBoolean(1);
                 }
             }
@@ -65,7 +65,7 @@ public partial class _Default : System.Web.UI.Page
             //поиск родителя
             select_command = "SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;";
             dbcmd = new SqlCommand(select_command, connection);
-            dbcmd.Parameters.AddWithValue("@key", frss);
+            dbcmd.Parameters.AddWithValue("@key", departmentKey);
             reader = dbcmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -106,10 +106,10 @@ public partial class _Default : System.Web.UI.Page
             //если все
             if (DropDownList3.SelectedValue == "Все")
             {
-                // bbar starts as true. When login9 has no row for the user, the user-restricted
+                // narrowed starts as true. When login9 has no row for the user, the user-restricted
                 // queries below are the ones used. The unrestricted set runs only when viv was
                 // read as false.
-                if (!bbar)
+                if (!narrowed)
                 {
                     // The nmm column gives a numeric sort key from nmestonah. ISNUMERIC also
                     // accepts values such as '1.5', '1e3' or '$5', which CONVERT(int) would
@@ -136,7 +136,7 @@ public partial class _Default : System.Web.UI.Page
             //если не исполнены
             if (DropDownList3.SelectedValue == "Не исполненные")
             {
-                if (!bbar)
+                if (!narrowed)
                 {
                     // An empty date string marks a document as not yet executed. vx uses dsnk0 for
                     // this, while is and vnu use datisp0.
@@ -154,7 +154,7 @@ public partial class _Default : System.Web.UI.Page
             //если на контроле
             if (DropDownList3.SelectedValue == "На контроле")
             {
-                if (!bbar)
+                if (!narrowed)
                 {
                     // The control flag is ktr in vx but kon in is and vnu.
                     SqlDataSource1.SelectCommand = "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CONVERT(int, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) ) AS nmm FROM [vx] WHERE [ktr]=1 and [org]= @bassa ORDER BY nom DESC";
@@ -171,7 +171,7 @@ public partial class _Default : System.Web.UI.Page
             //если исполнены
             if (DropDownList3.SelectedValue == "Исполненные")
             {
-                if (!bbar)
+                if (!narrowed)
                 {
                     // Executed documents are the exact complement of the "Не исполненные" filter:
                     // a non-empty dsnk0 or datisp0.
@@ -201,7 +201,7 @@ public partial class _Default : System.Web.UI.Page
         // These are written only after all lookups and rebinds have completed without an
         // exception.
         Session["organ"] = "Yes";
-        jurrooo = DropDownList2.SelectedValue;
-        Session["orgaa"] = jurrooo;
+        chosenOrganisation = DropDownList2.SelectedValue;
+        Session["orgaa"] = chosenOrganisation;
     }
 }

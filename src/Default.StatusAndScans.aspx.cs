@@ -21,68 +21,68 @@ public partial class _Default : System.Web.UI.Page
     protected void DropDownList3_SelectedIndexChanged(object sender, EventArgs e)
     {
         decimal bas;
-        // "ah" keeps this default if the user has no login9 row. The parent lookup below then
+        // departmentKey keeps this default if the user has no login9 row. The parent lookup below then
         // searches for that literal key.
-        String ad, ah = "не задан";
-        // viv defaults to true, so an unknown user gets the narrowed queries that match only their
-        // own assignments.
-        bool viv = true;
+        String ad, departmentKey = "не задан";
+        // narrowed defaults to true, so an unknown user gets the narrowed queries that match only
+        // their own assignments.
+        bool narrowed = true;
         // Session["baas"] defaults to 1 and is overwritten only if rekv has a row for the selected
         // DropDownList2 value. Session["serr"] is reset on every filter change.
         bas = 1; Session["baas"] = bas; Session["serr"] = "";
         using (SqlConnection connection = new SqlConnection(
                        GetConnectionStringByName("DefaultConnection")))
         {
-            SqlCommand command1 =
+            SqlCommand command =
                 new SqlCommand("SELECT parent, viv FROM login9 where text = @text;", connection);
             // Session["usverr"] is converted with Convert.ToString, so a missing session value
             // becomes an empty string instead of throwing.
-            command1.Parameters.AddWithValue("@text", Convert.ToString(Session["usverr"]));
+            command.Parameters.AddWithValue("@text", Convert.ToString(Session["usverr"]));
             connection.Open();
-            SqlDataReader reader1 = command1.ExecuteReader();
-            if (reader1.HasRows)
-                while (reader1.Read())
+            SqlDataReader reader = command.ExecuteReader();
+            if (reader.HasRows)
+                while (reader.Read())
                 {
 
-                    Console.WriteLine(reader1.GetString(0) + "\t" + reader1.GetBoolean(1));
+                    Console.WriteLine(reader.GetString(0) + "\t" + reader.GetBoolean(1));
                     // With several login9 rows for the same text, the last row read wins for aab,
-                    // ah, viv and vivas.
-                    Session["aab"] = reader1.GetString(0); ah = reader1.GetString(0);
-                    viv = reader1.GetBoolean(1);
-                    Session["vivas"] = reader1.GetBoolean(1);
+                    // departmentKey, narrowed and vivas.
+                    Session["aab"] = reader.GetString(0); departmentKey = reader.GetString(0);
+                    narrowed = reader.GetBoolean(1);
+                    Session["vivas"] = reader.GetBoolean(1);
                 }
 
             else Console.WriteLine("No rows found.");
-            reader1.Close();
-            command1 =
+            reader.Close();
+            command =
                 new SqlCommand("SELECT text, parent FROM login9 where [key] = @key and parent = '0_' ;", connection);
-            command1.Parameters.AddWithValue("@key", ah);
-            reader1 = command1.ExecuteReader();
-            if (reader1.HasRows)
-                while (reader1.Read())
+            command.Parameters.AddWithValue("@key", departmentKey);
+            reader = command.ExecuteReader();
+            if (reader.HasRows)
+                while (reader.Read())
                 {
-                    Console.WriteLine(reader1.GetString(0) + "\t" + reader1.GetString(1));
-                    Session["aad"] = reader1.GetString(0); ad = reader1.GetString(0);
+                    Console.WriteLine(reader.GetString(0) + "\t" + reader.GetString(1));
+                    Session["aad"] = reader.GetString(0); ad = reader.GetString(0);
                 }
 
             else Console.WriteLine("No rows found.");
-            reader1.Close();
+            reader.Close();
 
-            command1 =
+            command =
                 new SqlCommand("SELECT nn FROM rekv where naim=@naim;", connection);
-            command1.Parameters.AddWithValue("@naim", DropDownList2.SelectedValue);
-            reader1 = command1.ExecuteReader();
-            if (reader1.HasRows)
-                while (reader1.Read())
+            command.Parameters.AddWithValue("@naim", DropDownList2.SelectedValue);
+            reader = command.ExecuteReader();
+            if (reader.HasRows)
+                while (reader.Read())
                 {
-                    Console.WriteLine(reader1.GetDecimal(0));
+                    Console.WriteLine(reader.GetDecimal(0));
                     // GetDecimal requires rekv.nn to be a decimal column. A different SQL type
                     // throws InvalidCastException here.
-                    Session["baas"] = reader1.GetDecimal(0);
+                    Session["baas"] = reader.GetDecimal(0);
                 }
 
             else Console.WriteLine("No rows found.");
-            reader1.Close();
+            reader.Close();
             // All lookups must finish before the branches below, because the viv read above
             // chooses between the full and the narrowed queries.
             connection.Close();
@@ -94,7 +94,7 @@ public partial class _Default : System.Web.UI.Page
             {
                 // viv false shows every record of the organisation. Otherwise a record shows only
                 // if one of pop1..pop5 equals @uusa or @adda.
-                if (viv == false)
+                if (narrowed == false)
                 {
                     // CONVERT style 104 renders dates as dd.mm.yyyy. The nmm column turns
                     // nmestonah into an int for sorting or display. ISNUMERIC alone would also
@@ -127,7 +127,7 @@ public partial class _Default : System.Web.UI.Page
             // so such rows appear under neither open nor done.
             if (DropDownList3.SelectedValue == "Не исполненные")
             {
-                if (viv == false)
+                if (narrowed == false)
                 {
                     // Incoming records sort by nom, while outgoing and internal ones sort by
                     // nomis. The column names differ per table, so the ORDER BY cannot be shared.
@@ -153,7 +153,7 @@ public partial class _Default : System.Web.UI.Page
             // other two.
             if (DropDownList3.SelectedValue == "На контроле")
             {
-                if (viv == false)
+                if (narrowed == false)
                 {
                     SqlDataSource1.SelectCommand =
                 "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CONVERT(int, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) ) AS nmm FROM [vx] WHERE [ktr]=1 and [org]= @bassa ORDER BY nom DESC";
@@ -177,7 +177,7 @@ public partial class _Default : System.Web.UI.Page
             // together they cover every row except those with NULL dates.
             if (DropDownList3.SelectedValue == "Исполненные")
             {
-                if (viv == false)
+                if (narrowed == false)
                 {
                     SqlDataSource1.SelectCommand =
                     "SELECT *, CONVERT(VarChar(50), datt0, 104) AS datt, CONVERT(VarChar(50), dkk0, 104) AS dkk, CONVERT(int, (case when ISNUMERIC(nmestonah)=1 AND nmestonah NOT LIKE '%[^-+ 0-9]%' then nmestonah else '' end) ) AS nmm FROM [vx] WHERE [dsnk0]<>'' and [org]= @bassa ORDER BY nom DESC";
@@ -248,62 +248,62 @@ public partial class _Default : System.Web.UI.Page
         using (SqlConnection connection = new SqlConnection(
                      GetConnectionStringByName("DefaultConnection")))
         {
-            SqlCommand command1 =
+            SqlCommand command =
                 new SqlCommand("SELECT fstream FROM nast;", connection);
             connection.Open();
-            SqlDataReader reader1 = command1.ExecuteReader();
-            if (reader1.HasRows)
+            SqlDataReader reader = command.ExecuteReader();
+            if (reader.HasRows)
             {
-                while (reader1.Read())
+                while (reader.Read())
                 {
-                    Console.WriteLine(reader1.GetBoolean(0));
-                    fs = reader1.GetBoolean(0);
+                    Console.WriteLine(reader.GetBoolean(0));
+                    fs = reader.GetBoolean(0);
                 }
             }
             else
                 Console.WriteLine("No rows found.");
-            reader1.Close();
+            reader.Close();
 
             if (fs == true)
             {
                 // Conversion.Str puts a leading space before a non-negative number, so 42 becomes
                 // " 42". SQL ignores it, so the text reads "dopn =  42".
-                command1 = new SqlCommand("SELECT put FROM fotvx where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
-                reader1 = command1.ExecuteReader();
+                command = new SqlCommand("SELECT put FROM fotvx where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
+                reader = command.ExecuteReader();
                 string fn = "";
-                if (reader1.HasRows)
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        fn = reader1.GetString(0);
+                        fn = reader.GetString(0);
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
 
                 // The name read from fotvx.put is the key into phvx. If no fotvx row matched, fn
                 // is still "" and this looks up an empty name.
-                command1 = new SqlCommand("SELECT file_stream, name FROM phvx where name = @name;", connection);
-                command1.Parameters.AddWithValue("@name", fn);
-                reader1 = command1.ExecuteReader();
-                if (reader1.HasRows)
+                command = new SqlCommand("SELECT file_stream, name FROM phvx where name = @name;", connection);
+                command.Parameters.AddWithValue("@name", fn);
+                reader = command.ExecuteReader();
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
                         // From here fn holds the name stored in phvx, not the one from fotvx, so
                         // the header uses the file-stream row's own name.
-                        fn = reader1.GetString(1);
+                        fn = reader.GetString(1);
                         // A NULL blob is only logged and the row skipped. If every matching row is
                         // NULL, the request finishes as a normal page with no download.
-                        if (reader1.IsDBNull(0))
+                        if (reader.IsDBNull(0))
                         {
                             Console.WriteLine("{0} is unavailable.", fn);
                         }
                         else
 
                         {
-                            var file = reader1.GetSqlBytes(0);
+                            var file = reader.GetSqlBytes(0);
                             int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
                             string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
@@ -314,7 +314,7 @@ public partial class _Default : System.Web.UI.Page
                             Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-                            Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
+                            Response.BinaryWrite(reader.GetSqlBinary(0).Value);
                             // Response.End aborts the request thread with ThreadAbortException.
                             // The loop never reaches a second row, and the using block still
                             // disposes the connection as the exception unwinds.
@@ -324,28 +324,28 @@ public partial class _Default : System.Web.UI.Page
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
             }
             else
             {
 
                 // Both the blob and its file name come from one row here. The first non-NULL foto0
                 // row found is the one sent.
-                command1 = new SqlCommand("SELECT foto0, put FROM fotvx where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
-                reader1 = command1.ExecuteReader();
-                if (reader1.HasRows)
+                command = new SqlCommand("SELECT foto0, put FROM fotvx where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
+                reader = command.ExecuteReader();
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        string fn = reader1.GetString(1);
-                        if (reader1.IsDBNull(0))
+                        string fn = reader.GetString(1);
+                        if (reader.IsDBNull(0))
                         {
                             Console.WriteLine("{0} is unavailable.", fn);
                         }
                         else
 
                         {
-                            var file = reader1.GetSqlBytes(0);
+                            var file = reader.GetSqlBytes(0);
                             int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
                             string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
@@ -354,14 +354,14 @@ public partial class _Default : System.Web.UI.Page
                             Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-                            Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
+                            Response.BinaryWrite(reader.GetSqlBinary(0).Value);
                             Response.End();
                         }
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
             }
 
             connection.Close();
@@ -381,54 +381,54 @@ public partial class _Default : System.Web.UI.Page
         using (SqlConnection connection = new SqlConnection(
                      GetConnectionStringByName("DefaultConnection")))
         {
-            SqlCommand command1 =
+            SqlCommand command =
                 new SqlCommand("SELECT fstream FROM nast;", connection);
             connection.Open();
-            SqlDataReader reader1 = command1.ExecuteReader();
-            if (reader1.HasRows)
+            SqlDataReader reader = command.ExecuteReader();
+            if (reader.HasRows)
             {
-                while (reader1.Read())
+                while (reader.Read())
                 {
-                    Console.WriteLine(reader1.GetBoolean(0));
-                    fs = reader1.GetBoolean(0);
+                    Console.WriteLine(reader.GetBoolean(0));
+                    fs = reader.GetBoolean(0);
                 }
             }
             else
                 Console.WriteLine("No rows found.");
-            reader1.Close();
+            reader.Close();
 
             if (fs == true)
             {
-                command1 = new SqlCommand("SELECT put FROM fotis where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
-                reader1 = command1.ExecuteReader();
+                command = new SqlCommand("SELECT put FROM fotis where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
+                reader = command.ExecuteReader();
                 string fn = "";
-                if (reader1.HasRows)
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        fn = reader1.GetString(0);
+                        fn = reader.GetString(0);
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
 
-                command1 = new SqlCommand("SELECT file_stream, name FROM phis where name = @name;", connection);
-                command1.Parameters.AddWithValue("@name", fn);
-                reader1 = command1.ExecuteReader();
-                if (reader1.HasRows)
+                command = new SqlCommand("SELECT file_stream, name FROM phis where name = @name;", connection);
+                command.Parameters.AddWithValue("@name", fn);
+                reader = command.ExecuteReader();
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        fn = reader1.GetString(1);
-                        if (reader1.IsDBNull(0))
+                        fn = reader.GetString(1);
+                        if (reader.IsDBNull(0))
                         {
                             Console.WriteLine("{0} is unavailable.", fn);
                         }
                         else
 
                         {
-                            var file = reader1.GetSqlBytes(0);
+                            var file = reader.GetSqlBytes(0);
                             int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
                             string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
@@ -437,33 +437,33 @@ public partial class _Default : System.Web.UI.Page
                             Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-                            Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
+                            Response.BinaryWrite(reader.GetSqlBinary(0).Value);
                             Response.End();
                         }
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
             }
             else
             {
 
-                command1 = new SqlCommand("SELECT foto0, put FROM fotis where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
-                reader1 = command1.ExecuteReader();
-                if (reader1.HasRows)
+                command = new SqlCommand("SELECT foto0, put FROM fotis where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
+                reader = command.ExecuteReader();
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        string fn = reader1.GetString(1);
-                        if (reader1.IsDBNull(0))
+                        string fn = reader.GetString(1);
+                        if (reader.IsDBNull(0))
                         {
                             Console.WriteLine("{0} is unavailable.", fn);
                         }
                         else
 
                         {
-                            var file = reader1.GetSqlBytes(0);
+                            var file = reader.GetSqlBytes(0);
                             int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
                             string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
@@ -472,14 +472,14 @@ public partial class _Default : System.Web.UI.Page
                             Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-                            Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
+                            Response.BinaryWrite(reader.GetSqlBinary(0).Value);
                             Response.End();
                         }
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
             }
 
             connection.Close();
@@ -501,54 +501,54 @@ public partial class _Default : System.Web.UI.Page
         using (SqlConnection connection = new SqlConnection(
                      GetConnectionStringByName("DefaultConnection")))
         {
-            SqlCommand command1 =
+            SqlCommand command =
                 new SqlCommand("SELECT fstream FROM nast;", connection);
             connection.Open();
-            SqlDataReader reader1 = command1.ExecuteReader();
-            if (reader1.HasRows)
+            SqlDataReader reader = command.ExecuteReader();
+            if (reader.HasRows)
             {
-                while (reader1.Read())
+                while (reader.Read())
                 {
-                    Console.WriteLine(reader1.GetBoolean(0));
-                    fs = reader1.GetBoolean(0);
+                    Console.WriteLine(reader.GetBoolean(0));
+                    fs = reader.GetBoolean(0);
                 }
             }
             else
                 Console.WriteLine("No rows found.");
-            reader1.Close();
+            reader.Close();
 
             if (fs == true)
             {
-                command1 = new SqlCommand("SELECT put FROM fotvnu where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
-                reader1 = command1.ExecuteReader();
+                command = new SqlCommand("SELECT put FROM fotvnu where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
+                reader = command.ExecuteReader();
                 string fn = "";
-                if (reader1.HasRows)
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        fn = reader1.GetString(0);
+                        fn = reader.GetString(0);
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
 
-                command1 = new SqlCommand("SELECT file_stream, name FROM phvn where name = @name;", connection);
-                command1.Parameters.AddWithValue("@name", fn);
-                reader1 = command1.ExecuteReader();
-                if (reader1.HasRows)
+                command = new SqlCommand("SELECT file_stream, name FROM phvn where name = @name;", connection);
+                command.Parameters.AddWithValue("@name", fn);
+                reader = command.ExecuteReader();
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        fn = reader1.GetString(1);
-                        if (reader1.IsDBNull(0))
+                        fn = reader.GetString(1);
+                        if (reader.IsDBNull(0))
                         {
                             Console.WriteLine("{0} is unavailable.", fn);
                         }
                         else
 
                         {
-                            var file = reader1.GetSqlBytes(0);
+                            var file = reader.GetSqlBytes(0);
                             int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
                             string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
@@ -557,33 +557,33 @@ public partial class _Default : System.Web.UI.Page
                             Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-                            Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
+                            Response.BinaryWrite(reader.GetSqlBinary(0).Value);
                             Response.End();
                         }
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
             }
             else
             {
 
-                command1 = new SqlCommand("SELECT foto0, put FROM fotvnu where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
-                reader1 = command1.ExecuteReader();
-                if (reader1.HasRows)
+                command = new SqlCommand("SELECT foto0, put FROM fotvnu where dopn = " + Conversion.Str(Session["nfnf"]) + ";", connection);
+                reader = command.ExecuteReader();
+                if (reader.HasRows)
                 {
-                    while (reader1.Read())
+                    while (reader.Read())
                     {
-                        string fn = reader1.GetString(1);
-                        if (reader1.IsDBNull(0))
+                        string fn = reader.GetString(1);
+                        if (reader.IsDBNull(0))
                         {
                             Console.WriteLine("{0} is unavailable.", fn);
                         }
                         else
 
                         {
-                            var file = reader1.GetSqlBytes(0);
+                            var file = reader.GetSqlBytes(0);
                             int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
                             string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
@@ -592,14 +592,14 @@ public partial class _Default : System.Web.UI.Page
                             Response.AddHeader("content-disposition", "attachment;filename=\"" + fn + "\";filename*=UTF-8''" + Uri.EscapeDataString(fn));
                             Response.Charset = "";
                             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-                            Response.BinaryWrite(reader1.GetSqlBinary(0).Value);
+                            Response.BinaryWrite(reader.GetSqlBinary(0).Value);
                             Response.End();
                         }
                     }
                 }
                 else
                     Console.WriteLine("No records returned.");
-                reader1.Close();
+                reader.Close();
             }
 
             connection.Close();
