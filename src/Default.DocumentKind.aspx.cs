@@ -54,19 +54,16 @@ public partial class _Default : System.Web.UI.Page
         Panel5.Visible = false;
         Panel6.Visible = false;
 
-        decimal aaa = 1;
-        string aad;
         string departmentKey = "не задан";
         bool narrowed = true;
         // baas gets a default before the lookup so it always holds a decimal, even if rekv returns
         // nothing.
-        Session["baas"] = aaa;
+        Session["baas"] = 1m;
         SqlConnection connection = new SqlConnection(GetConnectionStringByName("DefaultConnection"));
 
         try
         {
-            string sp0 = "SELECT parent, viv FROM login9 where text = @text;";
-            SqlCommand command = new SqlCommand(sp0, connection);
+            SqlCommand command = new SqlCommand("SELECT parent, viv FROM login9 where text = @text;", connection);
             command.Parameters.AddWithValue("@text", Convert.ToString(Session["usverr"]));
 
             // One connection serves all three lookups. Each reader must be closed before the next
@@ -108,7 +105,6 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine(reader.GetString(0) + "\t" + reader.GetString(1));
                     Session["aad"] = reader.GetString(0);
-                    aad = reader.GetString(0);
                 }
             }
             else
@@ -232,7 +228,7 @@ public partial class _Default : System.Web.UI.Page
             // so the DataBind calls below and the session updates after them are skipped.
             if (connection != null)
             {
-                ((IDisposable)connection).Dispose();
+                connection.Dispose();
             }
         }
 

@@ -23,15 +23,12 @@ public partial class _Default : System.Web.UI.Page
         Session["dese"] = 1;
 
 
-        string qqq;
-        Decimal qrr;
         string departmentKey = "не задан";
         // departmentKey keeps this text when the first query returns no row, and it is then sent
         // as @key to the parent lookup.
         bool narrowed = true;
         // Session["baas"] stays 1 unless the rekv lookup below finds the chosen organisation name.
-        qrr = 1;
-        Session["baas"] = qrr;
+        Session["baas"] = 1m;
 
         SqlConnection connection = new SqlConnection(GetConnectionStringByName("DefaultConnection"));
         //просмотр у кого встречка
@@ -73,7 +70,6 @@ public partial class _Default : System.Web.UI.Page
                 {
                     Console.WriteLine("{0}\t{1}", reader.GetString(0), reader.GetString(1));
                     Session["aad"] = reader.GetString(0);
-                    qqq = reader.GetString(0);
                 }
             }
             else

@@ -20,16 +20,15 @@ public partial class _Default : System.Web.UI.Page
     /// </summary>
     protected void DropDownList3_SelectedIndexChanged(object sender, EventArgs e)
     {
-        decimal bas;
-        // departmentKey keeps this default if the user has no login9 row. The parent lookup below then
-        // searches for that literal key.
-        String ad, departmentKey = "не задан";
+        // departmentKey keeps this default if the user has no login9 row. The parent lookup below
+        // then searches for that literal key.
+        String departmentKey = "не задан";
         // narrowed defaults to true, so an unknown user gets the narrowed queries that match only
         // their own assignments.
         bool narrowed = true;
         // Session["baas"] defaults to 1 and is overwritten only if rekv has a row for the selected
         // DropDownList2 value. Session["serr"] is reset on every filter change.
-        bas = 1; Session["baas"] = bas; Session["serr"] = "";
+        Session["baas"] = 1m; Session["serr"] = "";
         using (SqlConnection connection = new SqlConnection(
                        GetConnectionStringByName("DefaultConnection")))
         {
@@ -62,7 +61,7 @@ public partial class _Default : System.Web.UI.Page
                 while (reader.Read())
                 {
                     Console.WriteLine(reader.GetString(0) + "\t" + reader.GetString(1));
-                    Session["aad"] = reader.GetString(0); ad = reader.GetString(0);
+                    Session["aad"] = reader.GetString(0);
                 }
 
             else Console.WriteLine("No rows found.");
@@ -303,9 +302,6 @@ public partial class _Default : System.Web.UI.Page
                         else
 
                         {
-                            var file = reader.GetSqlBytes(0);
-                            int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                            string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
                             // Buffering keeps the page markup out of the body. Clear drops
                             // whatever was buffered, and only the bytes written below are sent.
@@ -345,9 +341,6 @@ public partial class _Default : System.Web.UI.Page
                         else
 
                         {
-                            var file = reader.GetSqlBytes(0);
-                            int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                            string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -428,9 +421,6 @@ public partial class _Default : System.Web.UI.Page
                         else
 
                         {
-                            var file = reader.GetSqlBytes(0);
-                            int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                            string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -463,9 +453,6 @@ public partial class _Default : System.Web.UI.Page
                         else
 
                         {
-                            var file = reader.GetSqlBytes(0);
-                            int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                            string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -548,9 +535,6 @@ public partial class _Default : System.Web.UI.Page
                         else
 
                         {
-                            var file = reader.GetSqlBytes(0);
-                            int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                            string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
@@ -583,9 +567,6 @@ public partial class _Default : System.Web.UI.Page
                         else
 
                         {
-                            var file = reader.GetSqlBytes(0);
-                            int positionCheck4 = Strings.InStrRev(Strings.Trim(fn), ".", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                            string file_extension = Strings.Right(Strings.Trim(fn), Strings.Len(Strings.Trim(fn)) - positionCheck4);
                             Response.Clear();
                             Response.Buffer = true;
                             Response.ContentType = "application/octet-stream";
