@@ -12,6 +12,6 @@ public class FileTableTests
     [InlineData("Внутренние", "GridView3", "21", "vnu21.pdf", "FS21")]
     public void DownloadFromTheFileTable(string kind, string grid, string doc, string name, string bytes)
     {
-        new JobTests(null).DownloadThePickedScan(kind, grid, doc, name, bytes);
+        new PageTests(null).DownloadThePickedScan(kind, grid, doc, name, bytes);
     }
 }

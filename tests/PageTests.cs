@@ -1,11 +1,11 @@
 using Xunit;
 
-// One test for each job of the plan, then the rules they rest on; tests/data.sql holds what they read,
-// with nast.fstream = 0: scans come from foto0.
+// One test for each thing a user does on the page, then the rules they rest on; tests/data.sql holds
+// what they read, with nast.fstream = 0: scans come from foto0.
 [Collection("fotos")]
-public class JobTests
+public class PageTests
 {
-    public JobTests(Fotos app) { }
+    public PageTests(Fotos app) { }
 
     static Browser Kind(string user, string kind) =>
         new Browser().SignIn(user).Choose("DropDownList2", "Ромашка").Choose("DropDownList1", kind);
